@@ -1,0 +1,12 @@
+namespace Common.Torteno.Utilities.NetFlixAPI
+{
+    public class Person
+    {
+        public Person(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; private set; }
+    }
+}
