@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using NetflixSite;
+using Xunit;
+
+namespace vmcNetFlix.Tests
+{
+    /// <summary>
+    /// Records what the download service reports back, as the add-in's DownloadProxy receives it.
+    /// </summary>
+    public class RecordingCallback : IDownloadManagerCallback
+    {
+        public readonly List<KeyValuePair<int, float>> Reports = new List<KeyValuePair<int, float>>();
+        public readonly ManualResetEvent Ended = new ManualResetEvent(false);
+
+        public void UpdateDownloadedFraction(int experienceId, int itemId, int status, float newFraction)
+        {
+            lock (Reports)
+            {
+                Reports.Add(new KeyValuePair<int, float>(status, newFraction));
+            }
+            if (newFraction == 1)
+            {
+                Ended.Set();
+            }
+        }
+    }
+
+    [Collection("Site")]
+    public class DownloadServiceTests : IDisposable
+    {
+        private readonly SiteFixture fixture;
+        private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+
+        public DownloadServiceTests(SiteFixture fixture)
+        {
+            this.fixture = fixture;
+            fixture.Site.Reset();
+            Directory.CreateDirectory(folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        private static byte[] StreamBytes(string path, long length)
+        {
+            int seed = path.Sum(c => (int)c) & 0xFF;
+            byte[] bytes = new byte[length];
+            for (int i = 0; i < length; i++)
+            {
+                bytes[i] = SiteServer.StreamByte(seed, i);
+            }
+            return bytes;
+        }
+
+        private DownloadItem Item(string destination, int itemId)
+        {
+            return new DownloadItem("tester", new Uri(SiteRedirect.Address + "streams/60010001_1000.wmv"), destination, null, "WmpHostInternetConnection", 3, itemId);
+        }
+
+        [Fact]
+        public void ADownloadReportsProgressThenCompletion()
+        {
+            DownloadManager manager = new DownloadManager();
+            RecordingCallback callback = new RecordingCallback();
+            string file = Path.Combine(folder, "60010001.wmv");
+
+            manager.Download(callback, Item(file, 60010001));
+            Assert.True(callback.Ended.WaitOne(20000));
+
+            Assert.Equal(StreamBytes("/streams/60010001_1000.wmv", 300000), File.ReadAllBytes(file));
+            KeyValuePair<int, float> end = callback.Reports.Last();
+            Assert.Equal(0, end.Key);
+            List<float> progress = callback.Reports.Take(callback.Reports.Count - 1).Select(r => r.Value).ToList();
+            Assert.NotEmpty(progress);
+            Assert.All(progress, f => Assert.True(f < 1));
+            Assert.Empty(manager.ActiveDownloadList("tester"));
+        }
+
+        [Fact]
+        public void APartialFileIsResumedFromItsEnd()
+        {
+            string file = Path.Combine(folder, "60010001.wmv");
+            byte[] partial = Enumerable.Repeat((byte)0xFF, 1000).ToArray();
+            File.WriteAllBytes(file, partial);
+            RecordingCallback callback = new RecordingCallback();
+
+            new DownloadManager().Download(callback, Item(file, 60010001));
+            Assert.True(callback.Ended.WaitOne(20000));
+
+            // Only the missing part was asked for: the first bytes are still the ones on disk.
+            byte[] expected = StreamBytes("/streams/60010001_1000.wmv", 300000);
+            partial.CopyTo(expected, 0);
+            Assert.Equal(expected, File.ReadAllBytes(file));
+            Assert.Equal(0, callback.Reports.Last().Key);
+        }
+
+        [Fact]
+        public void ACancelledDownloadEndsWithStatusOne()
+        {
+            fixture.Site.Data.StreamSize = 200000000;
+            DownloadManager manager = new DownloadManager();
+            RecordingCallback callback = new RecordingCallback();
+
+            manager.Download(callback, Item(Path.Combine(folder, "60010001.wmv"), 60010001));
+            Assert.Equal(new List<int> { 60010001 }, manager.ActiveDownloadList("tester"));
+            manager.CancelDownload("tester", 60010001);
+
+            Assert.True(callback.Ended.WaitOne(20000));
+            Assert.Equal(1, callback.Reports.Last().Key);
+            Assert.Empty(manager.ActiveDownloadList("tester"));
+        }
+
+        [Fact]
+        public void TheProxyRelaysGetAndHeadOfARemoteStream()
+        {
+            NetFlixWebServer proxy = new NetFlixWebServer(8644);
+            proxy.Start();
+            try
+            {
+                string url = "http://localhost:8644/movies/" + SiteRedirect.Address.Authority + "/streams/60010001_1000.wmv";
+                using (WebClient client = new WebClient())
+                {
+                    Assert.Equal(StreamBytes("/streams/60010001_1000.wmv", 300000), client.DownloadData(url));
+                }
+
+                HttpWebRequest head = (HttpWebRequest)WebRequest.Create(url);
+                head.Method = "HEAD";
+                using (HttpWebResponse response = (HttpWebResponse)head.GetResponse())
+                {
+                    Assert.Equal(300000, response.ContentLength);
+                    Assert.Equal("video/x-ms-wmv", response.ContentType);
+                }
+
+                WebException refused = Assert.Throws<WebException>(() => new WebClient().DownloadData("http://localhost:8644/movies/a*b/c.wmv"));
+                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)refused.Response).StatusCode);
+            }
+            finally
+            {
+                proxy.Stop();
+            }
+        }
+    }
+}
