@@ -1,3 +1,5 @@
+extern alias service;
+
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -6,13 +8,16 @@ using System.Net;
 using System.Threading;
 using NetflixSite;
 using Xunit;
+using DownloadItem = service::vmcNetFlix.DownloadItem;
+using DownloadManager = service::vmcNetFlix.DownloadManager;
+using NetFlixWebServer = service::vmcNetFlix.NetFlixWebServer;
 
 namespace vmcNetFlix.Tests
 {
     /// <summary>
     /// Records what the download service reports back, as the add-in's DownloadProxy receives it.
     /// </summary>
-    public class RecordingCallback : IDownloadManagerCallback
+    public class RecordingCallback : service::IDownloadManagerCallback
     {
         public readonly List<KeyValuePair<int, float>> Reports = new List<KeyValuePair<int, float>>();
         public readonly ManualResetEvent Ended = new ManualResetEvent(false);

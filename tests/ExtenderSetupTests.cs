@@ -9,39 +9,44 @@ using Xunit;
 namespace vmcNetFlix.Tests
 {
     /// <summary>
-    /// The sign-in the setup program and the add-in share: the app store file that
-    /// ExtenderSetupForm names, emptied of the sign-in for each test and restored after.
+    /// The app store and favorites files that ExtenderSetupForm and the add-in name: each test
+    /// starts without a stored sign-in, and the files are put back as they were after it.
     /// </summary>
-    public class StoredSignIn : IDisposable
+    public class AppStore : IDisposable
     {
-        public static readonly string StorePath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\vmcNetFlix_Data\vmcNetFlix_AppStore";
-        private readonly object username, password;
+        public static readonly string Folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\vmcNetFlix_Data\";
+        private static readonly string[] Files = { Folder + "vmcNetFlix_AppStore", Folder + "vmcNetFlix_Favorites" };
+        private readonly byte[][] saved;
 
-        public StoredSignIn()
+        public AppStore()
         {
-            DataStoreHashTable store = new DataStoreHashTable(StorePath);
-            username = store["LoginUsername"];
-            password = store["LoginPassword"];
-            store.Remove("LoginUsername");
-            store.Remove("LoginPassword");
+            saved = Array.ConvertAll(Files, file => File.Exists(file) ? File.ReadAllBytes(file) : null);
+            Array.ForEach(Files, File.Delete);
         }
 
-        public void Store(string user, string plainPassword)
+        public void Set(string key, object value)
         {
-            DataStoreHashTable store = new DataStoreHashTable(StorePath);
-            store["LoginUsername"] = user;
-            store["LoginPassword"] = Encryption64.EncryptString(plainPassword);
+            new DataStoreHashTable(Files[0])[key] = value;
+        }
+
+        public void StoreSignIn(string user, string plainPassword)
+        {
+            Set("LoginUsername", user);
+            Set("LoginPassword", Encryption64.EncryptString(plainPassword));
         }
 
         public void Dispose()
         {
-            DataStoreHashTable store = new DataStoreHashTable(StorePath);
-            store.Remove("LoginUsername");
-            store.Remove("LoginPassword");
-            if (username != null)
+            for (int i = 0; i < Files.Length; i++)
             {
-                store["LoginUsername"] = username;
-                store["LoginPassword"] = password;
+                if (saved[i] != null)
+                {
+                    File.WriteAllBytes(Files[i], saved[i]);
+                }
+                else
+                {
+                    File.Delete(Files[i]);
+                }
             }
         }
     }
@@ -60,7 +65,7 @@ namespace vmcNetFlix.Tests
         [Fact]
         public void WithoutAStoredSignInSetupReportsMissingCredentials()
         {
-            using (new StoredSignIn())
+            using (new AppStore())
             using (ExtenderSetupForm form = new ExtenderSetupForm(0))
             {
                 WaitFor(() => form.LastResult() != null);
@@ -72,9 +77,9 @@ namespace vmcNetFlix.Tests
         [Fact]
         public void WithAStoredSignInSetupExitsWithSuccessOnceThePlayerBufferFills()
         {
-            using (StoredSignIn signIn = new StoredSignIn())
+            using (AppStore store = new AppStore())
             {
-                signIn.Store("member@example.com", "popcorn");
+                store.StoreSignIn("member@example.com", "popcorn");
                 string log = Path.Combine(Path.GetTempPath(), "vmcExtenderSetup.log");
                 string buffer = Path.Combine(Path.GetTempPath(), "AxPlayer", "pbuffer.wmv");
                 Directory.CreateDirectory(Path.GetDirectoryName(buffer));

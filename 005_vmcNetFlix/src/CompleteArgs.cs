@@ -2,7 +2,6 @@ using System.ServiceModel;
 
 using Microsoft.MediaCenter;
 using Microsoft.MediaCenter.UI;
-using Microsoft.MediaCenter.Extensibility;
 using Common.Torteno.Utilities.NetFlixAPI;
 
 namespace vmcNetFlix

@@ -7,7 +7,6 @@ using Common.Torteno.Utilities.NetFlixAPI;
 using Microsoft.MediaCenter;
 using Microsoft.MediaCenter.UI;
 using Microsoft.MediaCenter.Hosting;
-using Microsoft.MediaCenter.Extensibility;
 
 namespace vmcNetFlix
 {

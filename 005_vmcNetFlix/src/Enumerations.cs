@@ -1,9 +1,7 @@
 using System.Xml.Serialization;
-using vmcNetFlix.Utilities;
 using Microsoft.MediaCenter;
 using Microsoft.MediaCenter.UI;
 using Microsoft.MediaCenter.Hosting;
-using Microsoft.MediaCenter.Extensibility;
 
 namespace vmcNetFlix
 {

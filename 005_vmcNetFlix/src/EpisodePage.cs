@@ -1,12 +1,9 @@
 using System.Web;
 using Common.Torteno.Utilities.NetFlixAPI;
 using Common.Utilities;
-using vmcNetFlix.Utilities;
-using vmcNetFlix.Utilities.NetFlix;
 using Microsoft.MediaCenter;
 using Microsoft.MediaCenter.UI;
 using Microsoft.MediaCenter.Hosting;
-using Microsoft.MediaCenter.Extensibility;
 
 namespace vmcNetFlix
 {

@@ -1,12 +1,9 @@
 using System;
 using System.Xml.Serialization;
-using vmcNetFlix.Utilities;
-using vmcNetFlix.Utilities.NetFlix;
 using Common.Torteno.Utilities.NetFlixAPI;
 using Microsoft.MediaCenter;
 using Microsoft.MediaCenter.UI;
 using Microsoft.MediaCenter.Hosting;
-using Microsoft.MediaCenter.Extensibility;
 
 namespace vmcNetFlix
 {

@@ -2,7 +2,6 @@ using System;
 using Microsoft.MediaCenter;
 using Microsoft.MediaCenter.UI;
 using Microsoft.MediaCenter.Hosting;
-using Microsoft.MediaCenter.Extensibility;
 
 namespace vmcNetFlix
 {

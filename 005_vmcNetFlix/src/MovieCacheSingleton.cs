@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
-using vmcNetFlix.Properties;
 using Common.Utilities;
 using Common.Torteno.Utilities.NetFlixAPI;
 

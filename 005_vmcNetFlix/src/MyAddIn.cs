@@ -12,6 +12,11 @@ namespace vmcNetFlix
     public class MyAddInStub : IAddInModule, IAddInEntryPoint
     {
         /// <summary>
+        /// Kept for the life of the process, so that the name stays taken.
+        /// </summary>
+        static Mutex Single;
+
+        /// <summary>
         /// Called when module is loaded
         /// </summary>
         /// <param name="appInfo">Each item in this dictionary contains the name and
@@ -41,7 +46,7 @@ namespace vmcNetFlix
             // this name already exists, so a second launch returns to the running application
             // instead of opening another copy.
             bool CreatedNew;
-            Mutex Single = new Mutex(true, "A1A51CB7-8917-488b-BA17-F2131828DB7B", out CreatedNew);
+            Single = new Mutex(true, "A1A51CB7-8917-488b-BA17-F2131828DB7B", out CreatedNew);
             if (!CreatedNew)
             {
                 host.ApplicationContext.ReturnToApplication();
