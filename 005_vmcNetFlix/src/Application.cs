@@ -64,6 +64,7 @@ namespace vmcNetFlix
         private readonly DataStoreHashTable favoritesList;
         private readonly ArrayListDataSet activeDownloads = new ArrayListDataSet();
         private readonly TreeView genreTreeView = new TreeView();
+        private readonly ArrayListDataSet menuCommands = new ArrayListDataSet();
         private NetFlixSession netFlixSession;
         private string username;
         private string signInError;
@@ -92,6 +93,10 @@ namespace vmcNetFlix
             DownloadBitrate = CreateSetting("MaxDownloadBandwidth", "Download bitrate", bitrates, (int)StreamBitrates.Bitrate3080);
             ExtenderTimeoutSetting = CreateSetting("ExtenderTimeout", "Extender setup time-out",
                 Array.ConvertAll(Enum.GetNames(typeof(ExtenderTimeout)), name => name.Substring("Timeout".Length)), (int)ExtenderTimeout.Timeout30s);
+
+            menuCommands.Add(new Command(this, "Search", delegate { GoToSearch(); }));
+            menuCommands.Add(new Command(this, "Downloads", delegate { GoToDownloads(); }));
+            menuCommands.Add(new Command(this, "Settings", delegate { GoToSettings(); }));
         }
 
         //
@@ -171,6 +176,14 @@ namespace vmcNetFlix
             get { return activeDownloads; }
         }
 
+        /// <summary>
+        /// The menu's own commands: search, downloads and settings.
+        /// </summary>
+        public ArrayListDataSet MenuCommands
+        {
+            get { return menuCommands; }
+        }
+
         //
         // Settings, kept in the app store
         //
@@ -224,7 +237,7 @@ namespace vmcNetFlix
 
         public string ImagesDirectory
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(Application).Assembly.Location), "Images") + Path.DirectorySeparatorChar; }
+            get { return Path.Combine(Path.GetDirectoryName(new Uri(typeof(Application).Assembly.CodeBase).LocalPath), "Images") + Path.DirectorySeparatorChar; }
         }
 
         /// <summary>
@@ -367,6 +380,7 @@ namespace vmcNetFlix
             if (signInError != null)
             {
                 MessageBox(signInError, "NetFlix");
+                GoToSettings();
                 return;
             }
 
@@ -385,6 +399,118 @@ namespace vmcNetFlix
             };
             categoryMenu.Categories = new Choice(categoryMenu, null, categories);
             GoToPage("Menu", categoryMenu);
+        }
+
+        /// <summary>
+        /// One command for each setting: a choice steps to its next option; the videos folder and
+        /// the genre filters open their trees; the sign-in opens a text entry and signs in again.
+        /// </summary>
+        public void GoToSettings()
+        {
+            SettingsPage page = new SettingsPage();
+            page.Title = "Settings";
+            page.Commands = new ArrayListDataSet(page);
+            foreach (Choice setting in new[] { GallerySize, GallerySort, GalleryOrder, ParentalControl, MaximumRating, Thumbnails, Player, StreamBitrate, DownloadBitrate, ExtenderTimeoutSetting })
+            {
+                Choice choice = setting;
+                AddSettingsCommand(page, choice.Description + ": " + choice.Chosen, delegate(SettingsCommand command)
+                {
+                    choice.NextValue(true);
+                    command.Description = choice.Description + ": " + choice.Chosen;
+                });
+            }
+            AddSettingsCommand(page, "Videos folder: " + VideosDirectory, delegate(SettingsCommand command)
+            {
+                TreeView folders = new TreeView();
+                foreach (string drive in Directory.GetLogicalDrives())
+                {
+                    folders.ChildNodes.Add(new DirectoryTreeNode(drive, drive, folders));
+                }
+                folders.CheckedNodeChanged += delegate(object sender, TreeNodeEventArgs e)
+                {
+                    string folder = ((DirectoryTreeNode)e.Node).FullPath;
+                    applicationStorage["VideosDirectory"] = folder.EndsWith(Path.DirectorySeparatorChar.ToString()) ? folder : folder + Path.DirectorySeparatorChar;
+                    command.Description = "Videos folder: " + VideosDirectory;
+                };
+                GoToPage("Tree", folders);
+            });
+            AddSettingsCommand(page, "Genre filters", delegate(SettingsCommand command) { GoToPage("Tree", genreTreeView); });
+            AddSettingsCommand(page, "Sign-in name: " + GetApplicationStorageValue("LoginUsername", String.Empty), delegate(SettingsCommand command)
+            {
+                GoToTextEntry("Sign-in name", false, delegate(string value)
+                {
+                    applicationStorage["LoginUsername"] = value;
+                    GoToLoadingPage();
+                });
+            });
+            AddSettingsCommand(page, "Password", delegate(SettingsCommand command)
+            {
+                GoToTextEntry("Password", true, delegate(string value)
+                {
+                    applicationStorage["LoginPassword"] = Encryption64.EncryptString(value);
+                    GoToLoadingPage();
+                });
+            });
+            GoToPage("Settings", page);
+        }
+
+        private void AddSettingsCommand(SettingsPage page, string description, Action<SettingsCommand> invoked)
+        {
+            SettingsCommand command = new SettingsCommand(page, description);
+            command.Invoked += delegate(object sender, EventArgs e) { invoked(command); };
+            page.Commands.Add(command);
+        }
+
+        private void GoToTextEntry(string prompt, bool password, Action<string> submitted)
+        {
+            EditableText text = new EditableText(this, prompt);
+            text.Password = password;
+            text.Submitted += delegate(object sender, EventArgs e) { submitted(text.Value); };
+            GoToPage("TextEntry", text);
+        }
+
+        /// <summary>
+        /// Searches the chosen category, when it allows it, and lists the titles found.
+        /// </summary>
+        public void GoToSearch()
+        {
+            ApplicationExperience experience = (ApplicationExperience)categoryMenu.Categories.Chosen;
+            if (!experience.AllowSearch())
+            {
+                MessageBox("Search is not available in " + experience.Description + ".", "Search");
+                return;
+            }
+            GoToTextEntry("Search " + experience.Description, false, delegate(string value)
+            {
+                ContentPage results = new ContentPage();
+                results.Title = value;
+                results.Content = new ArrayListDataSet(results);
+                GoToPage("Search", results);
+                DeferredInvokeOnWorkerThread(delegate(object args)
+                {
+                    experience.Search(value, delegate(object context, Movie movie)
+                    {
+                        if (movie != null)
+                        {
+                            DeferredInvoke(delegate(object item) { results.Content.Add(experience.CreateSearchResult(movie)); }, null, TimeSpan.Zero);
+                        }
+                        return true;
+                    }, results);
+                }, delegate(object args) { }, null);
+            });
+        }
+
+        /// <summary>
+        /// The active downloads, with their progress.
+        /// </summary>
+        public void GoToDownloads()
+        {
+            DownloadsPage page = new DownloadsPage();
+            page.Title = "Downloads";
+            ArrayListDataSet filters = new ArrayListDataSet(page);
+            filters.Add(new DownloadFilter(page, "Active downloads", activeDownloads));
+            page.Filters = new Choice(page, null, filters);
+            GoToPage("Downloads", page);
         }
 
         public void GoToDetails(DetailsPage page)
@@ -464,7 +590,9 @@ namespace vmcNetFlix
             int seconds = Convert.ToInt32(timeout.Groups[1].Value) * (timeout.Groups[2].Value == "m" ? 60 : 1);
 
             Process process = new Process();
-            process.StartInfo = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(typeof(Application).Assembly.Location), "vmcExtenderSetup.exe"), seconds.ToString());
+            // CodeBase, not Location: a shadow-copied add-in still finds the program it came with.
+            string addInFolder = Path.GetDirectoryName(new Uri(typeof(Application).Assembly.CodeBase).LocalPath);
+            process.StartInfo = new ProcessStartInfo(Path.Combine(addInFolder, "vmcExtenderSetup.exe"), seconds.ToString());
             process.StartInfo.UseShellExecute = false;
             process.EnableRaisingEvents = true;
             process.Exited += delegate(object sender, EventArgs e)

@@ -135,7 +135,7 @@ namespace vmcNetFlix
 
         public ICollection<EnhancedMovie> Search(String keyword)
         {
-            var query = from movie in mCacheByID.Values where keyword.Contains(movie.Movie.Title) select movie;
+            var query = from movie in mCacheByID.Values where movie.Movie.Title.Contains(keyword) select movie;
             return new List<EnhancedMovie>(query.ToArray());
         }
 

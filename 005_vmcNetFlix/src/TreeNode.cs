@@ -4,7 +4,7 @@ using Microsoft.MediaCenter.UI;
 namespace vmcNetFlix
 {
     /// <summary>
-    /// An entry of a TreeView: invoking it opens or checks it, as its tree decides.
+    /// An entry of a TreeView: invoking it lists its children and makes it its tree's checked node.
     /// </summary>
     public class TreeNode : Command
     {
@@ -18,6 +18,11 @@ namespace vmcNetFlix
             this.title = title;
             childNodes = new ArrayListDataSet(this);
             checkedChoice = new BooleanChoice(this, title);
+            Invoked += delegate(object sender, EventArgs e)
+            {
+                GetChildNodes();
+                TreeView.CheckedNode = this;
+            };
         }
 
         public string Title
