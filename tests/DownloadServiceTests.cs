@@ -2,6 +2,7 @@ extern alias service;
 
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -120,6 +121,37 @@ namespace vmcNetFlix.Tests
             Assert.True(callback.Ended.WaitOne(20000));
             Assert.Equal(1, callback.Reports.Last().Key);
             Assert.Empty(manager.ActiveDownloadList("tester"));
+        }
+
+        [Fact]
+        public void TheServiceRunsUnderMonoServiceWithItsProxyUntilStopped()
+        {
+            string url = "http://localhost:8090/movies/" + SiteRedirect.Address.Authority + "/streams/60010001_1000.wmv";
+            ProcessStartInfo start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(folder, "service.lock") + " NetFlixDownloadManager.exe")
+            {
+                UseShellExecute = false,
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+            };
+            using (Process service = Process.Start(start))
+            {
+                byte[] relayed = null;
+                for (int i = 0; i < 50 && relayed == null; i++)
+                {
+                    Thread.Sleep(200);
+                    try
+                    {
+                        relayed = new WebClient().DownloadData(url);
+                    }
+                    catch (WebException)
+                    {
+                    }
+                }
+                Assert.Equal(300000, relayed.Length);
+
+                Process.Start("kill", service.Id.ToString()).WaitForExit();
+                Assert.True(service.WaitForExit(20000));
+                Assert.Throws<WebException>(() => new WebClient().DownloadData(url));
+            }
         }
 
         [Fact]
