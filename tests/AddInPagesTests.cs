@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using System.Threading;
 using Common.Torteno.Utilities.NetFlixAPI;
 using Common.Utilities;
@@ -17,11 +16,6 @@ namespace vmcNetFlix.Tests
     {
         public AddInPagesTests(SiteFixture fixture) : base(fixture)
         {
-        }
-
-        private string[] Descriptions(Func<System.Collections.IList> items)
-        {
-            return Read(() => items().Cast<ModelItem>().Select(c => c.Description).ToArray());
         }
 
         [Fact]
@@ -109,7 +103,7 @@ namespace vmcNetFlix.Tests
         public void TheDownloadsPageFollowsProgressAndCompletion()
         {
             Launch();
-            IDownloadManagerCallback service = (IDownloadManagerCallback)FormatterServices.GetUninitializedObject(typeof(Application).Assembly.GetType("vmcNetFlix.DownloadProxy"));
+            IDownloadManagerCallback service = (IDownloadManagerCallback)NewDownloadProxy();
             ApplicationExperience watchNow = Read(() => Application.Current.GetExperienceFromId(0));
             Movie movie = Read(() => Application.Current.NetFlixSession.GetMovie(60010001));
             Host.Invoke(() => watchNow.AddToActiveDownloads(watchNow.CreateSearchResult(movie)));
@@ -142,18 +136,7 @@ namespace vmcNetFlix.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(buffer));
             string log = Path.Combine(Path.GetTempPath(), "vmcExtenderSetup.log");
             File.Delete(log);
-            Launch();
-            GalleryPage instant = Read(() => Application.Current.CategoryMenu.Page);
-            WaitForTitles(() => instant.Content, "The Quiet Harbor", "Harbor Lights");
-            DetailsPage details = OpenDetails(instant, "The Quiet Harbor");
-            typeof(Application).GetField("downloadProxy", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .SetValue(Application.Current, FormatterServices.GetUninitializedObject(typeof(Application).Assembly.GetType("vmcNetFlix.DownloadProxy")));
-            RunCommand(details.Commands, "Play");
-            WaitFor(() => Saw("Play Video:"));
-
-            Thread.Sleep(4000);
-            Host.AddInHost.MediaCenterEnvironment.MediaExperience.Transport.PlayState = PlayState.Stopped;
-            WaitFor(() => Saw("Dialog [Unable to Play]"));
+            PlayUntilItStops(DialogResult.Yes);
 
             // The setup program runs with the stored sign-in; the player's buffer fills.
             WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("Waiting for setup to complete (90 seconds max)"));
@@ -164,8 +147,7 @@ namespace vmcNetFlix.Tests
             WaitFor(() => Host.Records.Count(r => r.StartsWith("Play Video:")) == 2);
 
             Host.AddInHost.MediaCenterEnvironment.DialogAnswer = DialogResult.No;
-            Thread.Sleep(4000);
-            Host.AddInHost.MediaCenterEnvironment.MediaExperience.Transport.PlayState = PlayState.Stopped;
+            StopOnceSeenPlaying();
         }
     }
 

@@ -85,6 +85,25 @@ namespace vmcNetFlix.Tests
             get { return Read(() => PageSession.Current.CurrentProperties["Page"]); }
         }
 
+        protected string[] Descriptions(Func<IList> items)
+        {
+            return Read(() => items().Cast<ModelItem>().Select(c => c.Description).ToArray());
+        }
+
+        /// <summary>
+        /// A DownloadProxy as the service would call back on. Mono has no ServiceController, so
+        /// the add-in cannot make one here.
+        /// </summary>
+        protected static object NewDownloadProxy()
+        {
+            return FormatterServices.GetUninitializedObject(typeof(Application).Assembly.GetType("vmcNetFlix.DownloadProxy"));
+        }
+
+        protected static void PutDownloadProxyInPlace()
+        {
+            typeof(Application).GetField("downloadProxy", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Application.Current, NewDownloadProxy());
+        }
+
         protected string[] Titles(IList items)
         {
             return Read(() => items.Cast<object>().Select(item => (string)item.GetType().GetProperty("Title").GetValue(item, null)).ToArray());
@@ -112,6 +131,33 @@ namespace vmcNetFlix.Tests
             return (DetailsPage)Page;
         }
 
+        /// <summary>
+        /// Plays The Quiet Harbor from its details with a download proxy in place, then stops it once
+        /// the player has seen it playing; the "unable to play" question gets answer.
+        /// </summary>
+        protected void PlayUntilItStops(DialogResult answer)
+        {
+            Launch();
+            GalleryPage instant = Read(() => Application.Current.CategoryMenu.Page);
+            WaitForTitles(() => instant.Content, "The Quiet Harbor", "Harbor Lights");
+            DetailsPage details = OpenDetails(instant, "The Quiet Harbor");
+            PutDownloadProxyInPlace();
+            Host.AddInHost.MediaCenterEnvironment.DialogAnswer = answer;
+            RunCommand(details.Commands, "Play");
+            WaitFor(() => Saw("Play Video:"));
+            StopOnceSeenPlaying();
+            WaitFor(() => Saw("Dialog [Unable to Play]"));
+        }
+
+        /// <summary>
+        /// The add-in polls the player every 3 seconds and asks only once it has seen it playing.
+        /// </summary>
+        protected void StopOnceSeenPlaying()
+        {
+            Thread.Sleep(4000);
+            Host.AddInHost.MediaCenterEnvironment.MediaExperience.Transport.PlayState = PlayState.Stopped;
+        }
+
         protected void RunCommand(IList commands, string description)
         {
             int index = Read(() => commands.Cast<ModelItem>().ToList().FindIndex(c => c.Description == description));
@@ -137,7 +183,7 @@ namespace vmcNetFlix.Tests
 
             MenuCategory menu = (MenuCategory)Page;
             Assert.Equal(new[] { "Watch Now", "Watch New", "Your Queue", "Browse New", "Browse DVDs", "Watch Later" },
-                Read(() => menu.Categories.Options.Cast<NetFlixMovie>().Select(c => c.Description).ToArray()));
+                Descriptions(() => menu.Categories.Options));
             TreeView genres = Read(() => Application.Current.GenreTreeView);
             Assert.Equal(new[] { "Comedies", "Dramas", "Action Adventure" }, Read(() => genres.ChildNodes.Cast<GenreTreeNode>().Select(n => n.Title).ToArray()));
             GenreTreeNode comedies = Read(() => (GenreTreeNode)genres.ChildNodes[0]);
@@ -183,7 +229,7 @@ namespace vmcNetFlix.Tests
 
             // A checked genre is a filter of its own after the category's lists.
             GalleryPage dvds = ChooseCategory(NetFlixMovieTypes.BrowseDVDs);
-            Assert.Equal(new[] { "Top 100", "Dramas" }, Read(() => dvds.Filters.Options.Cast<ModelItem>().Select(f => f.Description).ToArray()));
+            Assert.Equal(new[] { "Top 100", "Dramas" }, Descriptions(() => dvds.Filters.Options));
             WaitForTitles(() => dvds.Content, "The Quiet Harbor", "Laughing Matters", "Night Train");
             Host.Execute("Page.Page.Filters 1");
             WaitForTitles(() => dvds.Content, "The Quiet Harbor");
@@ -221,7 +267,7 @@ namespace vmcNetFlix.Tests
             RunCommand(details.Commands, "Move to Top of Queue");
             WaitFor(() => Saw("Dialog [Move to Top of Queue] Night Train"));
             Assert.Equal(new long[] { 60010004, 60010002 }, Fixture.Site.Data.Queue);
-            Assert.DoesNotContain("Move to Top of Queue", Read(() => details.Commands.Cast<ModelItem>().Select(c => c.Description).ToArray()));
+            Assert.DoesNotContain("Move to Top of Queue", Descriptions(() => details.Commands));
 
             RunCommand(details.Commands, "Remove from Queue");
             WaitFor(() => Saw("Dialog [Remove from Queue] Night Train"));
@@ -270,26 +316,12 @@ namespace vmcNetFlix.Tests
         [Fact]
         public void PlayStreamReachesThePlayerThroughTheStreamingProxy()
         {
-            Launch();
-            GalleryPage instant = Read(() => Application.Current.CategoryMenu.Page);
-            WaitForTitles(() => instant.Content, "The Quiet Harbor", "Harbor Lights");
-            DetailsPage details = OpenDetails(instant, "The Quiet Harbor");
-
-            // Mono has no ServiceController, so no DownloadProxy can be made here: one is put in place.
-            typeof(Application).GetField("downloadProxy", BindingFlags.NonPublic | BindingFlags.Instance)
-                .SetValue(Application.Current, FormatterServices.GetUninitializedObject(typeof(Application).Assembly.GetType("vmcNetFlix.DownloadProxy")));
-            Host.AddInHost.MediaCenterEnvironment.DialogAnswer = DialogResult.No;
-            RunCommand(details.Commands, "Play");
+            // Playback that stops, once seen playing, asks whether to set the extender player up.
+            PlayUntilItStops(DialogResult.No);
 
             // The best stream within the 3080 kbit/s setting, through the proxy on the default port.
-            WaitFor(() => Saw("Play Video: http://localhost:8090/movies/" + NetflixSite.SiteRedirect.Address.Authority + "/streams/60010001_2000.wmv"));
-            MediaExperience player = Host.AddInHost.MediaCenterEnvironment.MediaExperience;
-            Assert.True(player.FullScreen);
-
-            // Playback that stops, once seen playing, asks whether to set the extender player up.
-            Thread.Sleep(4000);
-            player.Transport.PlayState = PlayState.Stopped;
-            WaitFor(() => Saw("Dialog [Unable to Play]"));
+            Assert.True(Saw("Play Video: http://localhost:8090/movies/" + NetflixSite.SiteRedirect.Address.Authority + "/streams/60010001_2000.wmv"));
+            Assert.True(Host.AddInHost.MediaCenterEnvironment.MediaExperience.FullScreen);
         }
     }
 }

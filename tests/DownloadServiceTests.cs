@@ -54,14 +54,10 @@ namespace vmcNetFlix.Tests
             Directory.Delete(folder, true);
         }
 
-        private static byte[] StreamBytes(string path, long length)
+        private static byte[] StreamBytes(string path, int length)
         {
-            int seed = path.Sum(c => (int)c) & 0xFF;
             byte[] bytes = new byte[length];
-            for (int i = 0; i < length; i++)
-            {
-                bytes[i] = SiteServer.StreamByte(seed, i);
-            }
+            SiteServer.ReadStream(path, 0, bytes, length);
             return bytes;
         }
 

@@ -419,26 +419,27 @@ namespace NetflixSite
             {
                 return;
             }
-            int seed = path.Sum(c => (int)c) & 0xFF;
             byte[] buffer = new byte[8192];
             for (long position = start; position <= end; )
             {
                 int count = (int)Math.Min(buffer.Length, end - position + 1);
-                for (int i = 0; i < count; i++)
-                {
-                    buffer[i] = StreamByte(seed, position + i);
-                }
+                ReadStream(path, position, buffer, count);
                 response.OutputStream.Write(buffer, 0, count);
                 position += count;
             }
         }
 
         /// <summary>
-        /// The byte at an offset of a stream file, so that a copy can be checked against it.
+        /// Fills buffer with count bytes of the stream file at path from offset, so that a copy
+        /// can be checked against it.
         /// </summary>
-        public static byte StreamByte(int seed, long offset)
+        public static void ReadStream(string path, long offset, byte[] buffer, int count)
         {
-            return (byte)((offset * 7 + seed) % 251);
+            int seed = path.Sum(c => (int)c) & 0xFF;
+            for (int i = 0; i < count; i++)
+            {
+                buffer[i] = (byte)(((offset + i) * 7 + seed) % 251);
+            }
         }
 
         private SiteTitle Find(long id, out SiteEpisode episode)
