@@ -34,6 +34,20 @@ namespace vmcNetFlix.Tests
                 Ended.Set();
             }
         }
+
+        /// <summary>
+        /// The status of the one report of the end; a progress report can still arrive after it.
+        /// </summary>
+        public int EndStatus
+        {
+            get
+            {
+                lock (Reports)
+                {
+                    return Reports.Single(r => r.Value == 1).Key;
+                }
+            }
+        }
     }
 
     [Collection("Site")]
@@ -77,11 +91,8 @@ namespace vmcNetFlix.Tests
             Assert.True(callback.Ended.WaitOne(20000));
 
             Assert.Equal(StreamBytes("/streams/60010001_1000.wmv", 300000), File.ReadAllBytes(file));
-            KeyValuePair<int, float> end = callback.Reports.Last();
-            Assert.Equal(0, end.Key);
-            List<float> progress = callback.Reports.Take(callback.Reports.Count - 1).Select(r => r.Value).ToList();
-            Assert.NotEmpty(progress);
-            Assert.All(progress, f => Assert.True(f < 1));
+            Assert.Equal(0, callback.EndStatus);
+            Assert.True(callback.Reports.Count > 1);
             Assert.Empty(manager.ActiveDownloadList("tester"));
         }
 
@@ -100,7 +111,7 @@ namespace vmcNetFlix.Tests
             byte[] expected = StreamBytes("/streams/60010001_1000.wmv", 300000);
             partial.CopyTo(expected, 0);
             Assert.Equal(expected, File.ReadAllBytes(file));
-            Assert.Equal(0, callback.Reports.Last().Key);
+            Assert.Equal(0, callback.EndStatus);
         }
 
         [Fact]
@@ -115,7 +126,7 @@ namespace vmcNetFlix.Tests
             manager.CancelDownload("tester", 60010001);
 
             Assert.True(callback.Ended.WaitOne(20000));
-            Assert.Equal(1, callback.Reports.Last().Key);
+            Assert.Equal(1, callback.EndStatus);
             Assert.Empty(manager.ActiveDownloadList("tester"));
         }
 
@@ -128,6 +139,11 @@ namespace vmcNetFlix.Tests
                 UseShellExecute = false,
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
             };
+            // The Public Videos folder, where the service's downloads are served from.
+            start.EnvironmentVariables["PUBLIC"] = folder;
+            byte[] downloaded = StreamBytes("/streams/60010003_1000.wmv", 1000);
+            Directory.CreateDirectory(Path.Combine(folder, "Videos", "NetFlix"));
+            File.WriteAllBytes(Path.Combine(folder, "Videos", "NetFlix", "60010003.wmv"), downloaded);
             using (Process service = Process.Start(start))
             {
                 byte[] relayed = null;
@@ -143,6 +159,9 @@ namespace vmcNetFlix.Tests
                     }
                 }
                 Assert.Equal(300000, relayed.Length);
+                Assert.Equal(downloaded, new WebClient().DownloadData("http://localhost:8090/downloads/60010003.wmv"));
+                WebException missing = Assert.Throws<WebException>(() => new WebClient().DownloadData("http://localhost:8090/downloads/60010004.wmv"));
+                Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)missing.Response).StatusCode);
 
                 Process.Start("kill", service.Id.ToString()).WaitForExit();
                 Assert.True(service.WaitForExit(20000));

@@ -94,6 +94,20 @@ namespace MediaCenterHost
         /// </summary>
         public void Execute(string line)
         {
+            if (line == "stop")
+            {
+                // The player is the host's: its state changes now, even while the add-in's thread watches it.
+                MediaExperience experience = AddInHost.MediaCenterEnvironment.MediaExperience;
+                if (experience == null)
+                {
+                    output.WriteLine("Nothing is playing.");
+                }
+                else
+                {
+                    experience.Transport.PlayState = PlayState.Stopped;
+                }
+                return;
+            }
             try
             {
                 Invoke(delegate
@@ -116,10 +130,6 @@ namespace MediaCenterHost
                     else if (line.StartsWith("answer "))
                     {
                         environment.DialogAnswer = line.EndsWith("yes") ? DialogResult.Yes : DialogResult.No;
-                    }
-                    else if (line == "stop")
-                    {
-                        environment.MediaExperience.Transport.PlayState = PlayState.Stopped;
                     }
                     else if (command.Success)
                     {
