@@ -64,7 +64,6 @@ namespace vmcNetFlix.Tests
             WaitFor(() => Saw("Page Menu"));
 
             // The setup program finds the sign-in and goes on to wait for the player.
-            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "AxPlayer"));
             string log = Path.Combine(Path.GetTempPath(), "vmcExtenderSetup.log");
             File.Delete(log);
             using (Process setup = Process.Start(new ProcessStartInfo("mono", "vmcExtenderSetup.exe 0") { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory }))

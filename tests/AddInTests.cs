@@ -294,6 +294,7 @@ namespace vmcNetFlix.Tests
         [Fact]
         public void TheEpisodesPageListsTheSeriesEpisodes()
         {
+            Store.Set("MaxDownloadBandwidth", (int)StreamBitrates.Bitrate700);
             Launch();
             GalleryPage instant = Read(() => Application.Current.CategoryMenu.Page);
             WaitForTitles(() => instant.Content, "The Quiet Harbor", "Harbor Lights");
@@ -311,6 +312,13 @@ namespace vmcNetFlix.Tests
             // Without the download service the stream cannot be played.
             Host.Invoke(first.Invoke);
             WaitFor(() => Saw("Dialog [Play] The NetFlix download service is not installed or not running."));
+
+            // No episode stream fits the 700 kbit/s download setting.
+            Host.Execute("back");
+            RunCommand(details.Commands, "Download");
+            WaitFor(() => Page is EpisodePage && Read(() => ((EpisodePage)Page).Downloading));
+            Host.Invoke(((EpisodeResult)Read(() => ((EpisodePage)Page).Content[0])).Invoke);
+            WaitFor(() => Saw("Dialog [Download Failed] The download could not be started."));
         }
 
         [Fact]

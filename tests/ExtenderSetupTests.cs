@@ -82,7 +82,11 @@ namespace vmcNetFlix.Tests
                 store.StoreSignIn("member@example.com", "popcorn");
                 string log = Path.Combine(Path.GetTempPath(), "vmcExtenderSetup.log");
                 string buffer = Path.Combine(Path.GetTempPath(), "AxPlayer", "pbuffer.wmv");
-                Directory.CreateDirectory(Path.GetDirectoryName(buffer));
+                // On a first run the player has not made its folder yet.
+                if (Directory.Exists(Path.GetDirectoryName(buffer)))
+                {
+                    Directory.Delete(Path.GetDirectoryName(buffer), true);
+                }
                 File.Delete(log);
 
                 ProcessStartInfo start = new ProcessStartInfo("mono", "vmcExtenderSetup.exe 0") { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };

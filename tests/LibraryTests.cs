@@ -21,11 +21,13 @@ namespace vmcNetFlix.Tests
             Assert.Equal("matrices", StringUtilities.Pluralize("matrix"));
             Assert.Equal("indices", StringUtilities.Pluralize("index"));
             Assert.Equal("vertices", StringUtilities.Pluralize("vertex"));
+            Assert.Equal("complexes", StringUtilities.Pluralize("complex"));
 
             Assert.Equal("movie", StringUtilities.Singularize("movies"));
             Assert.Equal("series", StringUtilities.Singularize("series"));
             Assert.Equal("shoe", StringUtilities.Singularize("shoes"));
             Assert.Equal("axis", StringUtilities.Singularize("axes"));
+            Assert.Equal("analysis", StringUtilities.Singularize("analyses"));
             Assert.Equal("city", StringUtilities.Singularize("cities"));
             Assert.Equal("box", StringUtilities.Singularize("boxes"));
             Assert.Throws<ArgumentException>(() => StringUtilities.Singularize("sheep"));
@@ -275,6 +277,11 @@ namespace vmcNetFlix.Tests
             session.AddToInstantQueue(60010003);
             session.DeleteFromInstantQueue(60010001);
             Assert.Equal(new List<long> { 70020000, 60010003 }, session.InstantQueueList);
+
+            // The next session reads the queues again rather than keep the ones read above.
+            NetFlixSession next = fixture.SignIn();
+            Assert.Equal(new List<long> { 60010002, 60010004 }, next.MovieQueueList);
+            Assert.Equal(new List<long> { 60010001, 70020000 }, next.InstantQueueList);
         }
     }
 }

@@ -106,11 +106,11 @@ namespace Common.Torteno.Utilities
 			string responseBody = string.Empty;
 			try
 			{
-				HttpWebResponse webResponse = WebRequestUtilities.MakeHttpGetRequest(url, cookies, null);
-				StreamReader streamReader = new StreamReader(webResponse.GetResponseStream());
-				responseBody = streamReader.ReadToEnd();
-				streamReader.Close();
-				webResponse.Close();
+				using (HttpWebResponse webResponse = WebRequestUtilities.MakeHttpGetRequest(url, cookies, null))
+				using (StreamReader streamReader = new StreamReader(webResponse.GetResponseStream()))
+				{
+					responseBody = streamReader.ReadToEnd();
+				}
 			}
 			catch (Exception)
 			{
@@ -161,9 +161,10 @@ namespace Common.Torteno.Utilities
 				req.CookieContainer.Add(cookies);
 			}
 
-			Stream stream = req.GetRequestStream();
-			stream.Write(data, 0, data.Length);
-			stream.Close();
+			using (Stream stream = req.GetRequestStream())
+			{
+				stream.Write(data, 0, data.Length);
+			}
 			HttpWebResponse webResponse = (HttpWebResponse)req.GetResponse();
 			if (cookies != null)
 			{
@@ -183,12 +184,12 @@ namespace Common.Torteno.Utilities
 			string responseBody = string.Empty;
 			try
 			{
-				HttpWebResponse webResponse =
-					WebRequestUtilities.MakeHttpPostRequest(url, postFields, cookies, null);
-				StreamReader streamReader = new StreamReader(webResponse.GetResponseStream());
-				responseBody = streamReader.ReadToEnd();
-				streamReader.Close();
-				webResponse.Close();
+				using (HttpWebResponse webResponse =
+					WebRequestUtilities.MakeHttpPostRequest(url, postFields, cookies, null))
+				using (StreamReader streamReader = new StreamReader(webResponse.GetResponseStream()))
+				{
+					responseBody = streamReader.ReadToEnd();
+				}
 			}
 			catch (Exception)
 			{

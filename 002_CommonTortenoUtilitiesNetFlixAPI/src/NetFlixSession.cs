@@ -155,7 +155,9 @@ namespace Common.Torteno.Utilities.NetFlixAPI
             // yes, yes, this is a little lazy, but it's a small number of calls for large perfomance gains
             try
             {
-                // Reading MovieQueueList here fetches the feed and clears the dirty flag.
+                // The lists are shared by every session, so a new member's queue is marked dirty
+                // first; reading MovieQueueList then fetches the feed and clears the flag.
+                movieQueueDirty = true;
                 movieQueueList = MovieQueueList;
             }
             catch (Exception)
@@ -167,6 +169,7 @@ namespace Common.Torteno.Utilities.NetFlixAPI
             // yes, yes, this is a little lazy, but it's a small number of calls for large perfomance gains
             try
             {
+                instantQueueDirty = true;
                 instantQueueList = InstantQueueList;
             }
             catch (Exception)
@@ -1155,11 +1158,11 @@ namespace Common.Torteno.Utilities.NetFlixAPI
             }
             catch
             {
-                // any resulting error will break the calling code
-                // being a little lazy, just quietly return. ;-)
+                // An unreadable feed is passed on, so it is not taken for an empty queue.
+                throw;
             }
 
-            // Returns an empty list, never null, when the feed is missing or unreadable.
+            // Returns an empty list, never null, when the feed has no items.
             return movies;
             
         }

@@ -74,6 +74,8 @@ namespace vmcExtenderSetup
         {
             InitializeComponent();
             this.Hide();
+            // The setup thread drives the browser through Invoke, which needs the window handle.
+            this.CreateHandle();
 
             // if additional timeout specified, add it to default
             Start(timeout);
@@ -137,17 +139,22 @@ namespace vmcExtenderSetup
             SigninUrl = String.Format("https://www.netflix.com/Signin?email={0}&password1={1}&RememberMe=True&SubmitButton=Click+Here+to+Continue",
                 HttpUtility.UrlEncode(username), HttpUtility.UrlEncode(password));
 
-            // Handle webbrowser's document completion to allow extender to know when to actually set the env up
-            netflixBrowser.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(netflixBrowser_DocumentCompleted);
+            // The browser belongs to the form's thread, so this thread hands it work through Invoke.
+            this.Invoke((MethodInvoker)delegate
+            {
+                // Handle webbrowser's document completion to allow extender to know when to actually set the env up
+                netflixBrowser.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(netflixBrowser_DocumentCompleted);
 
-            // Now navigate to force the preceding events
-            netflixBrowser.Navigate("http://www.netflix.com/LogoutPage");
+                // Now navigate to force the preceding events
+                netflixBrowser.Navigate("http://www.netflix.com/LogoutPage");
+            });
 
             // PHASE 2: load the player and download the media file
             Logging.WriteToLog("Extender Setup: Setup player file watcher.");
 
-            // The AxPlayer temp folder must already exist, since FileSystemWatcher throws for a
-            // missing directory.
+            // FileSystemWatcher throws for a missing directory, so the AxPlayer temp folder is made
+            // first when the player has not made it yet.
+            Directory.CreateDirectory(System.IO.Path.GetTempPath() + "AxPlayer\\");
             FileSystemWatcher playerFileWatcher = new FileSystemWatcher(System.IO.Path.GetTempPath() + "AxPlayer\\");
             playerFileWatcher.Filter = "pbuffer.wmv";
             playerFileWatcher.EnableRaisingEvents = true;
@@ -167,7 +174,7 @@ namespace vmcExtenderSetup
             }
 
             Logging.WriteToLog("Extender Setup: Setup wait completed, closing web browser.");
-            netflixBrowser.Stop();
+            this.Invoke((MethodInvoker)delegate { netflixBrowser.Stop(); });
 
             Logging.WriteToLog("Extender Setup: Exit.");
             // The exit code is the ErrorCode value of the final result. This ends the whole

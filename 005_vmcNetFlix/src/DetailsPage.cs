@@ -98,6 +98,7 @@ namespace vmcNetFlix
         if (mpaa != value)
         {
           mpaa = value;
+          FPC("Mpaa");
         }
       }
     }
@@ -114,6 +115,7 @@ namespace vmcNetFlix
         if (rating != value)
         {
           rating = value;
+          FPC("Rating");
         }
       }
     }
@@ -130,6 +132,7 @@ namespace vmcNetFlix
         if (genre != value)
         {
           genre = value;
+          FPC("Genre");
         }
       }
     }

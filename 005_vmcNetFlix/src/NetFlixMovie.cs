@@ -226,13 +226,14 @@ namespace vmcNetFlix
                     {
                         Movie movieData = Application.Current.NetFlixSession.GetMovie(activeID);
                         SearchResult searchResult = CreateSearchResult(movieData);
-                        // CreateSearchResult takes its Id from the movie that GetMovie returned.
+                        // CreateSearchResult takes its Id from the movie that GetMovie returned, or 0
+                        // when none came back.
                         // When that differs from the active download ID, the download is taken to
                         // be one episode of the title. It is then renamed "Title, Episode" from
                         // the matching playlist entry so it can be told apart.
                         if (searchResult.Id != activeID)
                         {
-                            MoviePlaylist[] playLists = Application.Current.NetFlixSession.GetMoviePlayLists(activeID);
+                            MoviePlaylist[] playLists = Application.Current.NetFlixSession.GetMoviePlayLists(activeID) ?? new MoviePlaylist[0];
                             foreach (MoviePlaylist playList in playLists)
                             {
                                 if (activeID == playList.ID)
@@ -295,8 +296,8 @@ namespace vmcNetFlix
 
         /// <summary>
         /// Lists the downloaded titles by scanning the videos folder for .wmv files named by
-        /// numeric movie ID. Files whose names do not parse are skipped. Any exception ends the
-        /// scan and returns what was collected so far.
+        /// numeric movie ID. Files whose names do not parse or whose titles cannot be looked up are
+        /// skipped. Any other exception ends the scan and returns what was collected so far.
         /// </summary>
         private Dictionary<long, Movie> GetDelayViewing(string genre, NetFlixSession.MovieProcessCallback callback, object context)
         {
@@ -316,10 +317,13 @@ namespace vmcNetFlix
                         // Episode files map to their parent title, so a series with several
                         // downloaded episodes appears once, kept unique by the ContainsKey check
                         // below.
-                        if (movieData.ParentID != 0 && movieData.ID != movieData.ParentID)
+                        if (movieData != null && movieData.ParentID != 0 && movieData.ID != movieData.ParentID)
                         {
                             movieData = Application.Current.NetFlixSession.GetMovie(movieData.ParentID);
                         }
+
+                        // A title that cannot be looked up is skipped, and the scan goes on.
+                        if (movieData == null) continue;
 
                         // A null genre means no genre filter. The comparison is by the genre's
                         // display name, as returned by GetGenreName.
@@ -2163,6 +2167,16 @@ namespace vmcNetFlix
                 // switches to its Cancel action.
                 if (activeDownload == false)
                 {
+                    // With no stream that fits the download bandwidth, the user is told that the
+                    // download cannot be started.
+                    if (streamData == null)
+                    {
+                        Application.Current.MessageBox(
+                            Resources.DownloadFailedDialog_Text,
+                            Resources.DownloadFailedDialog_Caption);
+                        return;
+                    }
+
                     SearchResult searchResult = CreateSearchResult(
                         Application.Current.NetFlixSession.GetMovie(item.Id), page.ParentID);
 
@@ -3583,17 +3597,17 @@ namespace vmcNetFlix
                 {
                     case NetFlixMovieTypes.BrowseDVDs:
                     default:
-                        // The search text is placed into the relative URL as given, and "{0}" is
+                        // The search text is URL-encoded into the relative URL, and "{0}" is
                         // left for the session to fill with the row index. BrowseDVDs and any
                         // unlisted type take this path.
-                        url_name = "/Search?v1=" + value + "&row={0}&type=title&dtl=1";
+                        url_name = "/Search?v1=" + HttpUtility.UrlEncode(value) + "&row={0}&type=title&dtl=1";
                         session.FindMovies(value, 
                             "http://www.netflix.com", url_name,
                             searchCallback, context);
                         break;
 
                     case NetFlixMovieTypes.WatchNow:
-                        url_name = "/WiSearch?v1=" + value + "&row={0}&type=title&dtl=1";
+                        url_name = "/WiSearch?v1=" + HttpUtility.UrlEncode(value) + "&row={0}&type=title&dtl=1";
                         session.FindWatchableMovies(value,
                             "http://www.netflix.com", url_name,
                             searchCallback, context);
@@ -3624,15 +3638,15 @@ namespace vmcNetFlix
         public override SearchResult CreateSearchResult(Movie movieData, long parentID)
         {
             // The entry stores both the movie ID and its parent.
-            SearchResult searchResult = new SearchResult(movieData.ID, parentID);
+            SearchResult searchResult = new SearchResult(movieData != null ? movieData.ID : 0, parentID);
             // The entry's type text comes from this category.
             searchResult.Type = SearchType;
-            // The title is set before the null check.
-            searchResult.Title = movieData.Title;
 
-            // The Metadata fields are filled only when a movie is given.
+            // The title and the Metadata fields are filled only when a movie is given.
             if (movieData != null)
             {
+                searchResult.Title = movieData.Title;
+
                 string personList = String.Empty;
                 if (movieData.Actors != null)
                 {
@@ -3665,7 +3679,7 @@ namespace vmcNetFlix
             }
 
             // The thumbnail is set only when thumbnails are turned on in the settings.
-            if (Application.Current.ShowThumbnail)
+            if (movieData != null && Application.Current.ShowThumbnail)
             {
                 // The large box image is used for search entries.
                 searchResult.Image = movieData.LargeBoxImage;
