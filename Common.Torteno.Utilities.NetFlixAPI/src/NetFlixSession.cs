@@ -64,12 +64,12 @@ namespace Common.Torteno.Utilities.NetFlixAPI
                 cookies = new CookieCollection();
 
                 // persistent
-                Cookie pC = new Cookie();
-                pC.Domain = ".netflix.com";
-                pC.Path = "/";
-                pC.Name = "NetflixCookies";
-                pC.Value = "persistent";
-                cookies.Add(pC);
+                Cookie persistentCookie = new Cookie();
+                persistentCookie.Domain = ".netflix.com";
+                persistentCookie.Path = "/";
+                persistentCookie.Name = "NetflixCookies";
+                persistentCookie.Value = "persistent";
+                cookies.Add(persistentCookie);
             }
 
             // Check for any scheduled maintenance
@@ -345,13 +345,13 @@ namespace Common.Torteno.Utilities.NetFlixAPI
                 JsonMovieDetails structure = GetJsonDetails(movieID);
 
                 // Determine if the movieID was found to be a parent title
-                long structrueMovieId = Convert.ToInt64(structure.id);
+                long structureMovieId = Convert.ToInt64(structure.id);
 
                 // if the ids don't match, it wasn't a parentID
-                if (movieID != structrueMovieId)
+                if (movieID != structureMovieId)
                 {
                     // retrieve if any playlists are associated to this movieID                    
-                    MoviePlaylist[] playlists = GetMoviePlayLists(structrueMovieId, false);
+                    MoviePlaylist[] playlists = GetMoviePlayLists(structureMovieId, false);
                     // When the asked id is one of the parent's playlist entries, the structure is
                     // rewritten as that child: the parent id is kept, the id becomes the asked one
                     // and the entry title is appended, e.g. "Show" and "Episode 2" give "Show,

@@ -28,23 +28,23 @@ namespace Common.Torteno.Utilities
 		/// </summary>
 		public static void AddCookie(CookieCollection cookies, Cookie cook)
 		{
-			foreach (Cookie cookSGF in cookies)
+			foreach (Cookie existingCookie in cookies)
 			{
-				if (cookSGF.Name.Equals(cook.Name))
+				if (existingCookie.Name.Equals(cook.Name))
 				{
-					if (cookSGF.Value != string.Empty)
+					if (existingCookie.Value != string.Empty)
 					{
-						cookSGF.Value = cook.Value;
-						cookSGF.Domain = cook.Domain;
-						cookSGF.Path = cook.Path;
-						cookSGF.Port = cook.Port;
-						cookSGF.Secure = cook.Secure;
-						cookSGF.Expires = cook.Expires;
-						cookSGF.Expired = cook.Expired;
-						cookSGF.Discard = cook.Discard;
-						cookSGF.Comment = cook.Comment;
-						cookSGF.CommentUri = cook.CommentUri;
-						cookSGF.Version = cook.Version;
+						existingCookie.Value = cook.Value;
+						existingCookie.Domain = cook.Domain;
+						existingCookie.Path = cook.Path;
+						existingCookie.Port = cook.Port;
+						existingCookie.Secure = cook.Secure;
+						existingCookie.Expires = cook.Expires;
+						existingCookie.Expired = cook.Expired;
+						existingCookie.Discard = cook.Discard;
+						existingCookie.Comment = cook.Comment;
+						existingCookie.CommentUri = cook.CommentUri;
+						existingCookie.Version = cook.Version;
 					}
 					// Return after the first name match so a cookie with a known name is never
 					// added a second time.

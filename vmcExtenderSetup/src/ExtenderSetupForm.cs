@@ -16,7 +16,7 @@ namespace vmcExtenderSetup
 
         private String PlayerLog = System.IO.Path.GetTempPath() + "AxPlayer\\AxPlayer.log";
         private String PlayerFile = System.IO.Path.GetTempPath() + "AxPlayer\\pbuffer.wmv";
-        private String[] InitUrls = { 
+        private String[] InitMovieIds = { 
             "207856",
             "70081786",
             "70070244",
@@ -158,7 +158,7 @@ namespace vmcExtenderSetup
             FileSystemWatcher playerFileWatcher = new FileSystemWatcher(System.IO.Path.GetTempPath() + "AxPlayer\\");
             playerFileWatcher.Filter = "pbuffer.wmv";
             playerFileWatcher.EnableRaisingEvents = true;
-            playerFileWatcher.Changed += new FileSystemEventHandler(PFileWatcher_Changed);
+            playerFileWatcher.Changed += new FileSystemEventHandler(playerFileWatcher_Changed);
 
             // wait for thread to complete or an exception has been thrown then quit
             lastResult = new ExtenderSetupResult(ExtenderSetupResult.ErrorCode.Timeout, "Extender Setup timed out.");
@@ -247,7 +247,7 @@ namespace vmcExtenderSetup
             return lastResult;
         }
 
-        private void PFileWatcher_Changed(Object sender, FileSystemEventArgs e)
+        private void playerFileWatcher_Changed(Object sender, FileSystemEventArgs e)
         {
             // Changed can fire while the file is created empty. Only a non-empty buffer file
             // counts as a loaded player.
@@ -267,21 +267,21 @@ namespace vmcExtenderSetup
             // Navigation events that arrive after the setup thread has ended are ignored.
             if (IsAlive())
             {
-                String U = e.Url.ToString();
+                String url = e.Url.ToString();
                 // Drops the query from Signin URLs before logging, because it holds the username
                 // and password.
-                String loggedUrl = U.Contains("Signin?") ? U.Substring(0, U.IndexOf('?')) : U;
+                String loggedUrl = url.Contains("Signin?") ? url.Substring(0, url.IndexOf('?')) : url;
                 
                 Logging.WriteToLog(String.Format("Extender Setup: Completed URL = {0}", loggedUrl));
 
                 // The LogoutPage is loaded first so any existing session ends before signing in
                 // with the stored credentials.
-                if (U.Contains("http://www.netflix.com/LogoutPage"))
+                if (url.Contains("http://www.netflix.com/LogoutPage"))
                 {
                     Logging.WriteToLog("Extender Setup: Attempting to login to Netflix servers.");
                     this.netflixBrowser.Navigate(this.SigninUrl);
                 }
-                else if (U.Contains("https://www.netflix.com/Signin?"))
+                else if (url.Contains("https://www.netflix.com/Signin?"))
                 {
                     // Landing on the Signin page again means the site did not accept the submitted
                     // credentials.
@@ -289,7 +289,7 @@ namespace vmcExtenderSetup
                     lastResult = new ExtenderSetupResult(ExtenderSetupResult.ErrorCode.IncorrectAuthenticationCredentials, "Incorrect username/password.");
                     setupComplete.Set();
                 }
-                else if (U.Contains("http://www.netflix.com/MemberHome"))
+                else if (url.Contains("http://www.netflix.com/MemberHome"))
                 {
                     // Each return to MemberHome counts as one failed player load. Attempts 0 to 5
                     // each try a movie, so a 7th arrival gives up.
@@ -307,7 +307,7 @@ namespace vmcExtenderSetup
                         PlayerLoadAttempts++;
                     }
                 }
-                else if (U.Contains("http://www.netflix.com/WatchNowInstall"))
+                else if (url.Contains("http://www.netflix.com/WatchNowInstall"))
                 {
                     Logging.WriteToLog("Extender Setup: Netflix movie player not installed or incorrectly installed.");
                     lastResult = new ExtenderSetupResult(ExtenderSetupResult.ErrorCode.PlayerLoadCriticalFailure, "Netflix movie player not installed or incorrectly installed.");
@@ -318,8 +318,8 @@ namespace vmcExtenderSetup
 
         private String ChooseRandomMovie()
         {
-           // Next(n) returns 0 to n-1, so the index always falls inside InitUrls.
-           return InitUrls[RandomChoice.Next(InitUrls.Length)];
+           // Next(n) returns 0 to n-1, so the index always falls inside InitMovieIds.
+           return InitMovieIds[RandomChoice.Next(InitMovieIds.Length)];
         }
 
         private void CleanUpFiles()
