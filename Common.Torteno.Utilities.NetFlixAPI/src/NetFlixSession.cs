@@ -454,7 +454,7 @@ namespace Common.Torteno.Utilities.NetFlixAPI
                                 int counter = 0;
                                 foreach(NetflixJsonWatchNowStream stream in netFlixMovie.streams)
                                 {
-                                    streams[counter] = new MoviesPlaylistStream(stream.url, stream.bitrate, (long)stream.dlid, stream.requiredBandwidth);
+                                    streams[counter] = new MoviesPlaylistStream(stream.url, stream.bitrate, stream.dlid, stream.requiredBandwidth);
                                     counter++;
                                 }
                             } // if there were streams

@@ -47,7 +47,7 @@ namespace vmcNetFlix
             this.itemId       = (int)   info.GetValue("AltItemId",       typeof(int));
             this.itemCancel   = (bool)  info.GetValue("AltItemCancel",   typeof(bool));
             this.errorCount   = (int)   info.GetValue("AltErrorCount",   typeof(int));
-            this.args         = (object)info.GetValue("AltArgs",         typeof(object));
+            this.args         = info.GetValue("AltArgs",         typeof(object));
         }
 
         [SecurityPermission(SecurityAction.LinkDemand, Flags = SecurityPermissionFlag.SerializationFormatter)]

@@ -57,12 +57,12 @@ namespace vmcNetFlix
             netNamedPipeBinding.TransferMode = System.ServiceModel.TransferMode.Buffered;
             netNamedPipeBinding.TransactionProtocol = System.ServiceModel.TransactionProtocol.OleTransactions;
             netNamedPipeBinding.HostNameComparisonMode = System.ServiceModel.HostNameComparisonMode.StrongWildcard;
-            netNamedPipeBinding.MaxBufferPoolSize = ((long)(524288));
+            netNamedPipeBinding.MaxBufferPoolSize = 524288;
             // In buffered mode WCF requires MaxBufferSize to equal MaxReceivedMessageSize, so
             // messages are capped at 65536 bytes.
             netNamedPipeBinding.MaxBufferSize = 65536;
             netNamedPipeBinding.MaxConnections = 10;
-            netNamedPipeBinding.MaxReceivedMessageSize = ((long)(65536));
+            netNamedPipeBinding.MaxReceivedMessageSize = 65536;
 
             // The service must present this SPN identity, or the client will not accept the
             // connection.

@@ -49,7 +49,7 @@ namespace vmcNetFlix
       if (Application.IsApplicationThread)
         base.FirePropertyChanged(s);
       else
-        Application.DeferredInvoke(new DeferredHandler(this.FPC), (object)s, new TimeSpan(1L));
+        Application.DeferredInvoke(new DeferredHandler(this.FPC), s, new TimeSpan(1L));
     }
   }
 
