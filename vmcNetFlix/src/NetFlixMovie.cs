@@ -153,8 +153,8 @@ namespace vmcNetFlix
                         // every negative FilterId to a special list. Genre tree nodes add their
                         // own IDs after these, and those are handled as genres. A new custom
                         // filter needs a negative ID and a matching case.
-                        CustomGenreList.Add(new Genre(-1, Resources.WatchNew_Filter_NewNonTV));
-                        CustomGenreList.Add(new Genre(-2, Resources.WatchNew_Filter_NewTV));
+                        CustomGenreList.Add(new Genre((int)WatchNewMovieFilters.NewNonTV, Resources.WatchNew_Filter_NewNonTV));
+                        CustomGenreList.Add(new Genre((int)WatchNewMovieFilters.NewTV, Resources.WatchNew_Filter_NewTV));
                         break;
 
                     case NetFlixMovieTypes.WatchNow:
@@ -163,9 +163,9 @@ namespace vmcNetFlix
                         SearchType = Resources.WatchNow_Search_Type;
                         ViewType = ViewingTypes.Watch;
 
-                        CustomGenreList.Add(new Genre(-1, Resources.WatchNow_Filter_Instant_Queue));
-                        CustomGenreList.Add(new Genre(-2, Resources.WatchNow_Filter_Top50));
-                        CustomGenreList.Add(new Genre(-3, Resources.WatchNow_Filter_Starz));
+                        CustomGenreList.Add(new Genre((int)WatchNowMovieFilters.InQueueWatchNow, Resources.WatchNow_Filter_Instant_Queue));
+                        CustomGenreList.Add(new Genre((int)WatchNowMovieFilters.Top50, Resources.WatchNow_Filter_Top50));
+                        CustomGenreList.Add(new Genre((int)WatchNowMovieFilters.StarzPlay, Resources.WatchNow_Filter_Starz));
                         break;
 
                     case NetFlixMovieTypes.WatchLater:
@@ -185,9 +185,9 @@ namespace vmcNetFlix
 
                         // The filter options follow the order of this list, not the ID values, so
                         // -2 is listed first here.
-                        CustomGenreList.Add(new Genre(-2, Resources.BrowseNew_Filter_Popular));
-                        CustomGenreList.Add(new Genre(-1, Resources.BrowseNew_Filter_Period));
-                        CustomGenreList.Add(new Genre(-3, Resources.BrowseNew_Filter_MostPopular));
+                        CustomGenreList.Add(new Genre((int)BrowseNewMovieFilters.Popular, Resources.BrowseNew_Filter_Popular));
+                        CustomGenreList.Add(new Genre((int)BrowseNewMovieFilters.Period, Resources.BrowseNew_Filter_Period));
+                        CustomGenreList.Add(new Genre((int)BrowseNewMovieFilters.MostPopular, Resources.BrowseNew_Filter_MostPopular));
                         break;
 
                     case NetFlixMovieTypes.BrowseDVDs:
@@ -196,7 +196,7 @@ namespace vmcNetFlix
                         SearchType = Resources.BrowseDVDs_Search_Type;
                         ViewType = ViewingTypes.Browse;
 
-                        CustomGenreList.Add(new Genre(-1, Resources.BrowseDVDs_Filter_Top100));
+                        CustomGenreList.Add(new Genre((int)BrowseDVDsMovieFilters.Top100, Resources.BrowseDVDs_Filter_Top100));
                         break;
 
                     case NetFlixMovieTypes.YourQueue:
@@ -207,12 +207,12 @@ namespace vmcNetFlix
                         // Only these custom filters are added for YourQueue; no genre tree nodes
                         // are appended in CreateGalleryYourQueueFilters. FilterYourQueueContent
                         // maps each of these IDs to its own list.
-                        CustomGenreList.Add(new Genre(-3, Resources.YourQueue_Filter_DVDs_In_Queue));
-                        CustomGenreList.Add(new Genre(-2, Resources.FavoriteListings_Title));
-                        CustomGenreList.Add(new Genre(-1, Resources.Recommendations));
-                        CustomGenreList.Add(new Genre(-5, Resources.YourQueue_Filter_At_Home));
-                        CustomGenreList.Add(new Genre(-6, Resources.YourQueue_Filter_Shipped));
-                        CustomGenreList.Add(new Genre(-7, Resources.YourQueue_Filter_Recieved));
+                        CustomGenreList.Add(new Genre((int)YourQueueMovieFilters.InQueue, Resources.YourQueue_Filter_DVDs_In_Queue));
+                        CustomGenreList.Add(new Genre((int)YourQueueMovieFilters.YourFavorites, Resources.FavoriteListings_Title));
+                        CustomGenreList.Add(new Genre((int)YourQueueMovieFilters.Recommended, Resources.Recommendations));
+                        CustomGenreList.Add(new Genre((int)YourQueueMovieFilters.AtHome, Resources.YourQueue_Filter_At_Home));
+                        CustomGenreList.Add(new Genre((int)YourQueueMovieFilters.RecentlyShipped, Resources.YourQueue_Filter_Shipped));
+                        CustomGenreList.Add(new Genre((int)YourQueueMovieFilters.RecentlyRecieved, Resources.YourQueue_Filter_Recieved));
                         break;
 
                     default:
@@ -567,9 +567,9 @@ namespace vmcNetFlix
 
             if (!gGallerySync.bCancelled && args.movie != null && args.page != null)
             {
-                // Only when ParentalControl index 1 is chosen is each movie checked against the
+                // Only when ParentalControl is set to Filter is each movie checked against the
                 // allowed ratings and genres. With any other index every movie is added.
-                if (Application.Current.ParentalControl.ChosenIndex != 1 ||
+                if (Application.Current.ParentalControl.ChosenIndex != (int)ParentalControlEnum.Filter ||
                     Application.Current.IsMovieAllowed(args.movie.MpaaRating, args.movie.Genre)) 
                 {
                     args.page.AddContent(CreateGalleryItem(args.movie, true));
@@ -727,7 +727,7 @@ namespace vmcNetFlix
                             page.ManualSort = true;
                             switch (filter.FilterId)
                             {
-                                case -1:
+                                case (int)BrowseDVDsMovieFilters.Top100:
                                     session.GetTop100(callback, page);
                                     break;
                                 // Any negative ID other than -1 falls back to the new releases
@@ -862,15 +862,15 @@ namespace vmcNetFlix
                             page.ManualSort = true;
                             switch (filter.FilterId)
                             {
-                                case -2:
+                                case (int)BrowseNewMovieFilters.Popular:
                                     session.FindNewWatchableMovies("rrForYou", callback, page);
                                     break;
 
-                                case -1:
+                                case (int)BrowseNewMovieFilters.Period:
                                     session.FindNewWatchableMovies("rrThisWeek", callback, page);
                                     break;
 
-                                case -3:
+                                case (int)BrowseNewMovieFilters.MostPopular:
                                     session.FindNewWatchableMovies("rrMPTMLY", callback, page);
                                     break;
 
@@ -1009,17 +1009,17 @@ namespace vmcNetFlix
                                 page.ManualSort = true;
                                 switch (filter.FilterId)
                                 {
-                                    case -1:
+                                    case (int)WatchNowMovieFilters.InQueueWatchNow:
                                         page.ManualSort = true;
                                         session.GetInstantQueue(callback, page);
                                         break;
 
-                                    case -2:
+                                    case (int)WatchNowMovieFilters.Top50:
                                         page.ManualSort = true;
                                         session.FindWatchableMoviesUsingURL("http://www.netflix.com/WiTopPicks", "", false, callback, page);
                                         break;
 
-                                    case -3:
+                                    case (int)WatchNowMovieFilters.StarzPlay:
                                         page.ManualSort = true;
                                         string genre_id = filter.FilterId.ToString();
                                         string url_name = "http://www.netflix.com/WiContentPage?vt=tl&pn={0}&csid=1";
@@ -1161,11 +1161,11 @@ namespace vmcNetFlix
                                 page.ManualSort = true;
                                 switch (filter.FilterId)
                                 {
-                                    case -1:
+                                    case (int)WatchNewMovieFilters.NewNonTV:
                                         session.FindNewWatchableMovies("edNewNonTv", callback, page);
                                         break;
 
-                                    case -2:
+                                    case (int)WatchNewMovieFilters.NewTV:
                                         session.FindNewWatchableMovies("edNewTv", callback, page);
                                         break;
 
@@ -1282,30 +1282,30 @@ namespace vmcNetFlix
                             page.ManualSort = true;
                             switch (filter.FilterId)
                             {
-                                case -1:
+                                case (int)YourQueueMovieFilters.Recommended:
                                     session.GetRecommendations(callback, page);
                                     break;
                                 // Favorites come from the local list, not from the session, but
                                 // they are still delivered through the same callback. Cancelling
                                 // therefore works the same way for them.
-                                case -2:
+                                case (int)YourQueueMovieFilters.YourFavorites:
                                     GetFavorites(callback, page);
                                     // The favorites are passed to the same callback as the session
                                     // lists.
                                     break;
-                                case -3:
+                                case (int)YourQueueMovieFilters.InQueue:
                                     session.GetQueue(callback, page);
                                     break;
-                                case -4:
+                                case (int)YourQueueMovieFilters.InQueueWatchNow:
                                     session.GetInstantQueue(callback, page);
                                     break;
-                                case -5:
+                                case (int)YourQueueMovieFilters.AtHome:
                                     session.GetMoviesAtHome(callback, page);
                                     break;
-                                case -6:
+                                case (int)YourQueueMovieFilters.RecentlyShipped:
                                     session.GetRecentlyShippedMovies(callback, page);
                                     break;
-                                case -7:
+                                case (int)YourQueueMovieFilters.RecentlyRecieved:
                                     session.GetRecentlyReceivedMovies(callback, page);
                                     break;
                                 default:
@@ -3194,7 +3194,7 @@ namespace vmcNetFlix
                     DataSetHelpers.Filter filter = (DataSetHelpers.Filter)Application.Current.CategoryMenu.Page.Filters.Chosen;
                     // When the visible gallery is the instant queue (WatchNow with filter -1), the
                     // item is removed from it directly so the list matches without a refetch.
-                    if (this.MovieType == NetFlixMovieTypes.WatchNow && filter.FilterId == -1)
+                    if (this.MovieType == NetFlixMovieTypes.WatchNow && filter.FilterId == (int)WatchNowMovieFilters.InQueueWatchNow)
                     {
                         Application.Current.CategoryMenu.Page.DeleteByMovieID(itemId);
                     }
@@ -3305,7 +3305,7 @@ namespace vmcNetFlix
                     DataSetHelpers.Filter filter = (DataSetHelpers.Filter)Application.Current.CategoryMenu.Page.Filters.Chosen;
                     // When the visible gallery is the favorites list (YourQueue with filter -2),
                     // the item is removed from it right away.
-                    if (MovieType == NetFlixMovieTypes.YourQueue && filter.FilterId == -2)
+                    if (MovieType == NetFlixMovieTypes.YourQueue && filter.FilterId == (int)YourQueueMovieFilters.YourFavorites)
                     {
                         Application.Current.CategoryMenu.Page.DeleteByMovieID(itemId);
                     }
