@@ -2416,7 +2416,7 @@ namespace vmcNetFlix
                     page.Summary = HttpUtility.HtmlDecode(movieData.Synopsis);
                     page.BackgroundImage = movieData.LargeBoxImage;
                     // The rating is cast to string for the page.
-                    page.Mpaa = (string)movieData.MpaaRating;
+                    page.Mpaa = movieData.MpaaRating;
                     page.Rating = movieData.StarRating;
                     page.Genre = movieData.Genre;
 
